@@ -69,7 +69,7 @@ WHERE MitarbeiterID=@mitarbeiterID
 
                         // Login always opens a stamp of type "other work time" with no patient and
                         // no visit number.
-                        await Start(Guid.Empty, -1, (Int32)Enum.KEY_Zeittyp.sonstige_Arbeitszeit);
+                        await Start(Guid.Empty, -1, (Int32)eZeittyp.SonstigeArbeitszeit);
 
                         return true;
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Plugin.InputKit;
+using CheckBox = Plugin.InputKit.Shared.Controls.CheckBox;
 using CareTour.Data;
 using Xamarin.Forms;
 

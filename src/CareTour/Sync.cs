@@ -282,7 +282,7 @@ namespace CareTour
 					if (!String.IsNullOrEmpty(version))
 						login += "\r\nApkVersion: " + version;
 
-					String build = BuildMetaData.BuildDate;
+					String build = BuildMetadata.BuildDate;
 					if (!String.IsNullOrEmpty(build))
 						login += "\r\nBuildDate: " + build;
 
@@ -1324,7 +1324,7 @@ namespace CareTour
 					if (!String.IsNullOrEmpty(version))
 						login += "\r\nApkVersion: " + version;
 
-					String build = BuildMetaData.BuildDate;
+					String build = BuildMetadata.BuildDate;
 					if (!String.IsNullOrEmpty(build))
 						login += "\r\nBuildDate: " + build;
 

@@ -9,7 +9,7 @@ namespace CareTour.Data
     /// </summary>
     public static class nz
     {
-        public static bool Bool(object value)
+        public static bool Bool(this object value)
         {
             if (value is bool)
                 return (bool)value;
@@ -26,7 +26,7 @@ namespace CareTour.Data
             return false;
         }
 
-        public static bool Bool(ReaderItem item, string propertyName)
+        public static bool Bool(this ReaderItem item, string propertyName)
         {
             if (item == null)
                 return false;
@@ -34,7 +34,7 @@ namespace CareTour.Data
             return nz.Bool(item[propertyName]);
         }
 
-        public static DateTime DateTime(object value)
+        public static DateTime DateTime(this object value)
         {
             if (value is System.DateTime)
                 return (System.DateTime) value;
@@ -63,7 +63,7 @@ namespace CareTour.Data
             return System.DateTime.MinValue;
         }
 
-        public static DateTime DateTime(ReaderItem item, string propertyName)
+        public static DateTime DateTime(this ReaderItem item, string propertyName)
         {
             if (item == null)
                 return System.DateTime.MinValue;
@@ -71,7 +71,7 @@ namespace CareTour.Data
             return nz.DateTime(item[propertyName]);
         }
 
-        public static Guid Guid(object value)
+        public static Guid Guid(this object value)
         {
             if (value is System.Guid)
                 return (System.Guid) value;
@@ -89,7 +89,7 @@ namespace CareTour.Data
             return System.Guid.Empty;
         }
 
-        public static Guid Guid(ReaderItem item, string propertyName)
+        public static Guid Guid(this ReaderItem item, string propertyName)
         {
             if (item == null)
                 return System.Guid.Empty;
@@ -97,7 +97,7 @@ namespace CareTour.Data
             return nz.Guid(item[propertyName]);
         }
 
-        public static int Int(object value)
+        public static int Int(this object value)
         {
             // Only boxed ints convert; a long from sqlite gives int.MinValue.
             if (value is int)
@@ -106,7 +106,7 @@ namespace CareTour.Data
             return int.MinValue;
         }
 
-        public static int Int(ReaderItem item, string propertyName)
+        public static int Int(this ReaderItem item, string propertyName)
         {
             if (item == null)
                 return int.MinValue;
@@ -114,7 +114,7 @@ namespace CareTour.Data
             return nz.Int(item[propertyName]);
         }
 
-        public static double Double(object value)
+        public static double Double(this object value)
         {
             if (value is double)
                 return (double)value;
@@ -131,7 +131,7 @@ namespace CareTour.Data
             return double.NaN;
         }
 
-        public static double Double(ReaderItem item, string propertyName)
+        public static double Double(this ReaderItem item, string propertyName)
         {
             if (item == null)
                 return double.NaN;
@@ -139,7 +139,7 @@ namespace CareTour.Data
             return nz.Double(item[propertyName]);
         }
 
-        public static long Long(object value)
+        public static long Long(this object value)
         {
             if (value is long)
                 return (long) value;
@@ -147,7 +147,7 @@ namespace CareTour.Data
             return long.MinValue;
         }
 
-        public static long Long(ReaderItem item, string propertyName)
+        public static long Long(this ReaderItem item, string propertyName)
         {
             if (item == null)
                 return long.MinValue;
@@ -155,7 +155,7 @@ namespace CareTour.Data
             return nz.Long(item[propertyName]);
         }
 
-        public static string String(object value)
+        public static string String(this object value)
         {
             if (value is string)
                 return (string)value;
@@ -163,7 +163,7 @@ namespace CareTour.Data
             return string.Empty;
         }
 
-        public static string String(ReaderItem item, string propertyName)
+        public static string String(this ReaderItem item, string propertyName)
         {
             if (item == null)
                 return string.Empty;

@@ -543,7 +543,7 @@ WHERE ArztID=@accountID
 
                 if (action == Common.MAPS)
                 {
-                    await Core.Maps(this, mapsItem);
+                    await Core.Maps(this, mapsItem, false);
                     return;
                 }
 

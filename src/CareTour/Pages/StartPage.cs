@@ -213,7 +213,7 @@ Start: {5}
 {6}
 ",
             PlatformService.VersionName,
-            BuildMetaData.BuildDate,
+            BuildMetadata.BuildDate,
             Common.TXT_DATE_TIME(AppSettings.LastSyncDate),
             Common.TXT_DATE(minDatum),
             Common.TXT_DATE(maxDatum),

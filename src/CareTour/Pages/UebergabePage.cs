@@ -109,8 +109,8 @@ namespace CareTour.Pages
                     }
                 }
             };
-            actionView.Children.Add(this.addButton, column: 0, row: 0);
-            actionView.Children.Add(this.micImage, column: 1, row: 0);
+            actionView.AddChild(this.addButton, 0, 0);
+            actionView.AddChild(this.micImage, 0, 1);
 
             this.backButton = new Button
             {
@@ -130,9 +130,9 @@ namespace CareTour.Pages
                     },
                 }
             };
-            view.Children.Add(this.cancelButton, column: 0, row: 0);
-            view.Children.Add(actionView, column: 1, row: 0);
-            view.Children.Add(this.backButton, column: 2, row: 0);
+            view.AddChild(this.cancelButton, 0, 0);
+            view.AddChild(actionView, 0, 1);
+            view.AddChild(this.backButton, 0, 2);
 
             StackLayout panel = new StackLayout
             {

@@ -55,8 +55,8 @@ namespace CareTour.Pages
             {
                 VerticalOptions = LayoutOptions.End,
             };
-            actionView.Children.Add(this.clearButton, column: 0, row: 0);
-            actionView.Children.Add(this.backButton, column: 2, row: 0);
+            actionView.AddChild(this.clearButton, 0, 0);
+            actionView.AddChild(this.backButton, 0, 2);
 
             StackLayout panel = new StackLayout
             {

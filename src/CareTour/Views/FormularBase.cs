@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using CareTour.Pages;
 using Plugin.InputKit;
+using CheckBox = Plugin.InputKit.Shared.Controls.CheckBox;
 using ZXing.Client.Result;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms;
