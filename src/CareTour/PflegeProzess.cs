@@ -81,10 +81,9 @@ WHERE NOT EXISTS (SELECT 1 FROM Pflegeprozess WHERE ProzessID=@prozessID)
         Database.P("@kennung", Kennung));
 
       string json = JsonConvert.SerializeObject(fields);
-      // Whatever the Neu field holds, this update always stores Neu=1.
       sql = @"
 UPDATE Pflegeprozess
-SET Datum=@datum, LastUpdate=@lastUpdate, Neu=1, fields=@fields
+SET Datum=@datum, LastUpdate=@lastUpdate, Neu=@neu, fields=@fields
 WHERE ProzessID=@prozessID
 ";
       Database.Default.Execute(sql,

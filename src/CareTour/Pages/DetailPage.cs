@@ -494,7 +494,7 @@ VALUES (@unterschriftID, @accountID, @datum, 1)
 
 					var sql_upd = @"
 UPDATE Unterschrift
-SET HB=@hb, MitarbeiterID=@mitarbeiterID, PunkteJSON=@punkteJSON, BildBASE64=@bildBase64, LastUpdate=@lastUpdate
+SET HB=@hb, MitarbeiterID=@mitarbeiterID, PunkteJSON=@punkteJSON, BildBASE64=@bildBase64, LastUpdate=@lastUpdate, Neu=1
 WHERE UnterschriftID=@unterschriftID
 ";
 					Database.Default.Execute(sql_upd,
