@@ -47,21 +47,24 @@ namespace CareTour.Phone
             foreach (var dialog in dialogs)
             {
                 if (dialog is AlertArguments alert)
-                    text.AppendLine($"! Meldung \"{alert.Title}\": {alert.Message}  => {string.Join(" | ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null))}");
+                    text.AppendLine($"! Meldung \"{alert.Title}\": {OneLine(alert.Message)}  => {string.Join(" | ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null))}");
                 else if (dialog is ActionSheetArguments sheet)
                     text.AppendLine($"! Auswahl \"{sheet.Title}\": {string.Join(" | ", sheet.Buttons.Concat(new[] { sheet.Destruction, sheet.Cancel }).Where(b => b != null))}");
                 else if (dialog is ContextMenu menu)
                     text.AppendLine($"! Kontextmenü: {string.Join(" | ", menu.Items.Select(i => i.Text))}");
             }
-            return text.ToString();
+            return text.AppendLine().ToString();
         }
+
+        /// <summary>Lines of a text joined by " / ", so an empty line only ends a screen.</summary>
+        static string OneLine(string text) => string.Join(" / ", (text ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
 
         void Add(string line, Action<string> action, Element element)
         {
             targets.Add(action);
             if (element != null)
                 elements[targets.Count] = element;
-            text.AppendLine($"{targets.Count,3} {string.Join(" / ", (line ?? "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0))}");
+            text.AppendLine($"{targets.Count,3} {OneLine(line)}");
         }
 
         static bool Tappable(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
