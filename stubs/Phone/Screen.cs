@@ -119,7 +119,7 @@ namespace CareTour.Phone
                     return;
                 case Label label:
                     if (!string.IsNullOrEmpty(label.Text) || Tappable(label))
-                        Add(label.Text, _ => Tap(label), label);
+                        Add(label.Text + (Tappable(label) ? " (tippen)" : ""), _ => Tap(label), label);
                     return;
                 case Image image:
                     if (Tappable(image))
@@ -144,6 +144,8 @@ namespace CareTour.Phone
                 yield break;
             if (element is Label label && !string.IsNullOrEmpty(label.Text))
                 yield return label.Text;
+            if (element is Image image && image.Source is FileImageSource file)
+                yield return $"<{file.File}>";
             foreach (var child in ((IElementController)element).LogicalChildren)
                 foreach (var t in Texts(child))
                     yield return t;

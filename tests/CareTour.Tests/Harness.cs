@@ -35,6 +35,13 @@ namespace CareTour.Tests
             Assert.NotNull(line);
         }
 
+        /// <summary>The office's data of Office.sql.</summary>
+        public Office Seed()
+        {
+            Sql(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Office.sql")));
+            return this;
+        }
+
         public int Sql(string sql, params object[] args)
         {
             using var db = new SQLiteConnection(DbPath);
@@ -150,6 +157,21 @@ namespace CareTour.Tests
                 Tap($"[{digit}]");
             Tap("[OK]");
             return Wait("Sync erfolgreich abgeschlossen");
+        }
+
+        /// <summary>Rows of the phone's database.</summary>
+        public List<ReaderItem> Rows(string sql, params object[] args)
+        {
+            using var db = new SQLiteConnection(Path.Combine(DataDir, Database.DefaultFileName));
+            return db.ExecuteReader<ReaderItem>(sql, args);
+        }
+
+        /// <summary>First sync, then the employee's row tapped on the start page (no PIN).</summary>
+        public string Login(Office office, string name)
+        {
+            FirstSync(office);
+            Do("back");
+            return Tap($"| {name} |");
         }
 
         public void Dispose()

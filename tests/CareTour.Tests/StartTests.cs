@@ -15,8 +15,8 @@ namespace CareTour.Tests
 
             phone.FirstSync(office);
             phone.Do("back");
-            Assert.Contains("Zeile: Anna | Berger (AB)", phone.Screen);
-            Assert.Contains("Zeile: Carl | Dorn (CD)", phone.Screen);
+            Assert.Contains("| Anna | Berger (AB)", phone.Screen);
+            Assert.Contains("| Carl | Dorn (CD)", phone.Screen);
 
             phone.Tap("[Suchen]");
             phone.Type("Suche \"", "Carl");

@@ -1,0 +1,78 @@
+using CareTour.Data;
+using Xunit;
+
+namespace CareTour.Tests
+{
+    /// <summary>
+    /// One test a job, each driving the app on the phone stand-in against the office stand-in.
+    /// </summary>
+    public class JobTests
+    {
+        const string Anna = "00000000-0000-4000-8000-00000000000a";
+        const string Carl = "00000000-0000-4000-8000-00000000000c";
+
+        [Fact]
+        public void LoginWithAndWithoutPinOpensAStampAndLogoutClosesIt()
+        {
+            using var office = new Office().Seed();
+            using var phone = new Handset(office);
+            phone.FirstSync(office);
+            phone.Do("back");
+
+            phone.Tap("| Carl |");
+            Assert.Contains("PIN eingeben", phone.Screen);
+            foreach (var digit in "1111")
+                phone.Tap($"[{digit}]");
+            phone.Tap("[OK]");
+            Assert.Contains("| Anna |", phone.Screen);
+
+            phone.Tap("| Carl |");
+            foreach (var digit in "4711")
+                phone.Tap($"[{digit}]");
+            phone.Tap("[OK]");
+            Assert.Contains("=== Carl, Dorn (CD)", phone.Screen);
+            phone.Tap("[Abmelden]");
+            Assert.Contains("| Anna |", phone.Screen);
+
+            phone.Tap("| Anna |");
+            phone.Wait("00:00:01");
+
+            phone.Dispose();
+            using var db = new Handset(office, phone.DataDir);
+            var log = Log(db);
+            Assert.Equal(2, log.Count);
+            Assert.Equal((Carl, "Stop", 18), (log[0].String("MitarbeiterID"), log[0].String("Trace"), log[0].Int("KEY_Zeittyp")));
+            Assert.True(log[0].String("Ende").CompareTo(log[0].String("Anfang")) >= 0);
+            Assert.Equal((Anna, "Start"), (log[1].String("MitarbeiterID"), log[1].String("Trace")));
+
+            // The stamp left open when the app ended is closed at the next login.
+            db.Tap("| Carl |");
+            foreach (var digit in "4711")
+                db.Tap($"[{digit}]");
+            db.Tap("[OK]");
+            Assert.NotEqual("", Log(db)[1].String("Ende"));
+        }
+
+        static List<Data.ReaderItem> Log(Handset phone) => phone.Rows("SELECT * FROM Log ORDER BY Anfang");
+
+        [Fact]
+        public void TourPlanShowsTheDayAndItsNeighboursAndOpensAVisit()
+        {
+            using var office = new Office().Seed();
+            using var phone = new Handset(office);
+            phone.Login(office, "Anna");
+            phone.Tap("[Tourenpl.]");
+            Assert.Contains($"Tourenplan {DateTime.Today:dd.MM.yyyy}", phone.Screen);
+            Assert.Contains("08:00 (30) S1 | Schlüssel beim Nachbarn | Meier Kurt", phone.Screen);
+            phone.Tap("[Gestern]");
+            Assert.Contains("10:00 (15) | Schulz Erna", phone.Screen);
+            phone.Tap("[Morgen]");
+            phone.Tap("[Morgen]");
+            Assert.Contains("11:00 (25) S1 | Meier Kurt", phone.Screen);
+            phone.Tap("[Gestern]");
+            phone.Tap("Zeile: <");
+            Assert.Contains("=== Herr Meier, Kurt", phone.Screen);
+            Assert.Contains("[HB 1 08:00 (30, AB)]", phone.Screen);
+        }
+    }
+}
