@@ -255,7 +255,10 @@ namespace CareTour
 				}
 
 				if (CheckResponse(response, addMessage) == false)
+				{
+					reportProgress(String.Join(Environment.NewLine, messages));
 					return false;
+				}
 				ch = response;
 				// Login
 
@@ -271,7 +274,10 @@ namespace CareTour
 				}
 
 				if (CheckResponse(response, addMessage) == false)
+				{
+					reportProgress(String.Join(Environment.NewLine, messages));
 					return false;
+				}
 
 				try
 				{
@@ -336,7 +342,10 @@ namespace CareTour
 					}
 
 					if (CheckResponse(response, addMessage) == false)
+					{
+						reportProgress(String.Join(Environment.NewLine, messages));
 						return false;
+					}
 				}
 
 
@@ -358,7 +367,10 @@ namespace CareTour
 					}
 
 					if (CheckResponse(response, addMessage) == false)
+					{
+						reportProgress(String.Join(Environment.NewLine, messages));
 						return false;
+					}
 				}
 
 				// Download
@@ -411,7 +423,10 @@ namespace CareTour
 				}
 
 				if (CheckResponse(response, addMessage) == false)
+				{
+					reportProgress(String.Join(Environment.NewLine, messages));
 					return false;
+				}
 
 				reportProgress("Datenbank aktualisieren");
 				

@@ -74,5 +74,53 @@ namespace CareTour.Tests
             Assert.Contains("=== Herr Meier, Kurt", phone.Screen);
             Assert.Contains("[HB 1 08:00 (30, AB)]", phone.Screen);
         }
+    
+
+        [Fact]
+        public void VisitIsStampedWithServicesRemarkAndSignature()
+        {
+            using var office = new Office().Seed();
+            using var phone = new Handset(office);
+            phone.Login(office, "Anna");
+            phone.Tap("[Tourenpl.]");
+            phone.Tap("Meier Kurt");
+            Assert.Contains("» Wählen: 030111", phone.Tap("030111"));
+            phone.Tap("Bild ic_more_vert_black");
+            Assert.Contains("» Karte: Hauptstr. 1 12345 Musterstadt", phone.Do("answer Karte anzeigen"));
+            Assert.Contains("Insulin prüfen / Hund im Haus", phone.Tap("[Notizen]"));
+            phone.Do("answer OK");
+
+            phone.Tap("[Start]");
+            phone.Tap("[Alle]");
+            Assert.Equal(2, phone.Screen.Split("ic_checkmark_active").Length - 1);
+            phone.Tap("LK01");
+            phone.Do($"tap {phone.Find("LK02") + 1}");
+            phone.Tap("[+]");
+            phone.Tap("[OK]");
+            Assert.Contains("LK02 2.0", phone.Screen);
+            phone.Tap("[Hinzu]");
+            phone.Tap("Hauswirtschaft");
+            phone.Tap("Einkaufen");
+            phone.Tap("[OK]");
+            phone.Tap("[Zurück]");
+
+            phone.Tap("[Bemerkung]");
+            phone.Tap("[Vorl.]");
+            phone.Do("answer Stau");
+            phone.Tap("[Speichern]");
+            phone.Tap("[Unterschr.]");
+            phone.Do("sign 10,10 50,60 90,20");
+            phone.Tap("[OK]");
+            phone.Tap("[Stopp]");
+
+            var log = phone.Rows("SELECT * FROM Log WHERE HB=1").Single();
+            Assert.Equal(("00000000-0000-4000-8000-0000000000a1", 3, "Stau"), (log.String("AccountID"), log.Int("KEY_Zeittyp"), log.String("Bemerkung")));
+            Assert.NotEqual("", log.String("Ende"));
+            var services = phone.Rows("SELECT KEY_AV || KEY_AL AS Key, Anzahl, Fertig FROM Leistungen ORDER BY Key");
+            Assert.Equal(new[] { "HW15 1 1", "LK01 1 0", "LK02 2 1" }, services.Select(l => $"{l.String("Key")} {l.Double("Anzahl")} {l.Int("Fertig")}"));
+            var signature = phone.Rows("SELECT * FROM Unterschrift").Single();
+            Assert.Equal("[{\"X\":10.0,\"Y\":10.0},{\"X\":50.0,\"Y\":60.0},{\"X\":90.0,\"Y\":20.0}]", signature.String("PunkteJSON"));
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, Convert.FromBase64String(signature.String("BildBASE64")).Take(4));
+        }
     }
 }

@@ -12,10 +12,10 @@ INSERT INTO Tourenplan (TourenplanID, TourID, MitarbeiterID, AccountID, HB, Datu
  ('00000000-0000-4000-8000-0000000000b2', '00000000-0000-4000-8000-0000000000f1', '00000000-0000-4000-8000-00000000000c', '00000000-0000-4000-8000-0000000000a2', 1, strftime('%Y-%m-%dT09:00:00.000', 'now', 'localtime'), 20, 3, NULL, NULL),
  ('00000000-0000-4000-8000-0000000000b3', '00000000-0000-4000-8000-0000000000f1', '00000000-0000-4000-8000-00000000000a', '00000000-0000-4000-8000-0000000000a2', 2, strftime('%Y-%m-%dT10:00:00.000', 'now', 'localtime', '-1 day'), 15, 3, NULL, NULL),
  ('00000000-0000-4000-8000-0000000000b4', '00000000-0000-4000-8000-0000000000f1', '00000000-0000-4000-8000-00000000000a', '00000000-0000-4000-8000-0000000000a1', 2, strftime('%Y-%m-%dT11:00:00.000', 'now', 'localtime', '+1 day'), 25, 3, NULL, NULL);
-INSERT INTO ArtDerVersorgung (LEX, KEY_AV, Text1) VALUES ('SGB11', 'LK', 'Leistungskomplexe'), ('SGB11', 'HW', 'Hauswirtschaft');
-INSERT INTO ArtDerLeistung (LEX, KEY_AV, KEY_AL, Text1) VALUES ('SGB11', 'LK', '01', 'Kleine Körperpflege'), ('SGB11', 'LK', '02', 'Große Körperpflege'), ('SGB11', 'HW', '15', 'Einkaufen');
+INSERT INTO ArtDerVersorgung (LEX, KEY_AV, Text1) VALUES (11, 'LK', 'Leistungskomplexe'), (11, 'HW', 'Hauswirtschaft');
+INSERT INTO ArtDerLeistung (LEX, KEY_AV, KEY_AL, Text1) VALUES (11, 'LK', '01', 'Kleine Körperpflege'), (11, 'LK', '02', 'Große Körperpflege'), (11, 'HW', '15', 'Einkaufen');
 INSERT INTO Leistungen (TourenplanID, LEX, KEY_AV, KEY_AL, Anzahl) VALUES
- ('00000000-0000-4000-8000-0000000000b1', 'SGB11', 'LK', '01', 1), ('00000000-0000-4000-8000-0000000000b1', 'SGB11', 'LK', '02', 1);
+ ('00000000-0000-4000-8000-0000000000b1', 11, 'LK', '01', 1), ('00000000-0000-4000-8000-0000000000b1', 11, 'LK', '02', 1);
 INSERT INTO Kontakte (AccountID, Text1, Tel1) VALUES ('00000000-0000-4000-8000-0000000000a1', 'Tochter Petra', '030999');
 INSERT INTO Aerzte (ArztID, Anrede, Name1, Name2, Sex, Strasse, PLZ, Ort, Tel1) VALUES ('00000000-0000-4000-8000-0000000000d1', 'Dr.', 'Huber', 'Hans', 'M', 'Praxisweg 5', '12345', 'Musterstadt', '030555');
 INSERT INTO Textbausteine (Text1) VALUES ('Patient schläft'), ('Arzt informiert');
