@@ -1,0 +1,64 @@
+using CareTour.Data;
+using Xunit;
+
+namespace CareTour.Tests
+{
+    public class CareDocumentationTests
+    {
+        [Fact]
+        public void FormIsSavedListedSentToTheOfficeAndFetchedBackAsNotNew()
+        {
+            using var office = new Office().Seed();
+            using var phone = new Handset(office);
+            phone.Login(office, "Anna");
+            phone.Tap("[Tourenpl.]");
+            phone.Tap("Meier Kurt");
+            phone.Tap("[Pflegedoku]");
+            phone.Tap("Sturzereignisprotokoll");
+            Assert.Contains("Karussell 1/1", phone.Screen);
+            phone.Tap("[ ] ja");
+            phone.Do($"type {phone.Find("Patient aufgefunden - wo?") + 1} Bad");
+            phone.Tap("[Speichern]");
+            Assert.Contains("1303 | Sturzereignisprotokoll (1)", phone.Screen);
+            phone.Do("back");
+            phone.Do("back");
+            phone.Do("back");
+            phone.Do("back");
+            phone.Tap("[Sync]");
+            phone.Wait("Sync erfolgreich abgeschlossen");
+
+            var sent = PflegeProzess.Load(office.Rows("SELECT * FROM Pflegeprozess").Single());
+            Assert.Equal(("1303", "Bad", true), (sent.Kennung, sent.fields["Txt101"], sent.fields["Chk1001"]));
+            Assert.Equal(0, phone.Rows("SELECT Neu FROM Pflegeprozess").Single().Int("Neu"));
+
+            phone.Do("back");
+            phone.Tap("| Anna |");
+            phone.Tap("[Kunden]");
+            phone.Tap("| Meier |");
+            phone.Tap("[Pflegedoku]");
+            phone.Tap("Sturzereignisprotokoll (1)");
+            Assert.Contains("Eingabe \"\": Bad", phone.Screen);
+            Assert.Contains("[x] ja", phone.Screen);
+            phone.Tap("[Neu]");
+            Assert.Contains("Karussell 1/2", phone.Screen);
+            Assert.DoesNotContain("Bad", phone.Screen);
+            Assert.Contains("Karussell 2/2", phone.Do($"swipe {phone.Find("Karussell")} left"));
+            Assert.Contains("Eingabe \"\": Bad", phone.Screen);
+        }
+
+        [Fact]
+        public void ExternalFormsAppIsOfferedAndItsAnswerShown()
+        {
+            using var office = new Office().Seed();
+            using var phone = new Handset(office);
+            phone.Login(office, "Anna");
+            phone.Tap("[Tourenpl.]");
+            phone.Tap("Meier Kurt");
+            Assert.DoesNotContain("[Formulare] (aus)", phone.Screen);
+            phone.Tap("[Formulare]");
+            var request = "{\"Item1\":\"00000000-0000-4000-8000-0000000000a1\",\"Item2\":\"00000000-0000-4000-8000-00000000000a\",\"Item3\":\"1202\",\"Item4\":\"[]\"}";
+            Assert.Contains("» Formular-App: " + request, phone.Screen);
+            Assert.Contains("! Meldung \"result from external call\": " + request, phone.Screen);
+        }
+    }
+}
