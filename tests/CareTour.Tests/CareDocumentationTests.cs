@@ -10,9 +10,7 @@ namespace CareTour.Tests
         {
             using var office = new Office().Seed();
             using var phone = new Handset(office);
-            phone.Login(office, "Anna");
-            phone.Tap("[Tourenpl.]");
-            phone.Tap("Meier Kurt");
+            phone.OpenVisit(office);
             phone.Tap("[Pflegedoku]");
             phone.Tap("Sturzereignisprotokoll");
             Assert.Contains("Karussell 1/1", phone.Screen);
@@ -51,9 +49,7 @@ namespace CareTour.Tests
         {
             using var office = new Office().Seed();
             using var phone = new Handset(office);
-            phone.Login(office, "Anna");
-            phone.Tap("[Tourenpl.]");
-            phone.Tap("Meier Kurt");
+            phone.OpenVisit(office);
             Assert.DoesNotContain("[Formulare] (aus)", phone.Screen);
             phone.Tap("[Formulare]");
             var request = "{\"Item1\":\"00000000-0000-4000-8000-0000000000a1\",\"Item2\":\"00000000-0000-4000-8000-00000000000a\",\"Item3\":\"1202\",\"Item4\":\"[]\"}";

@@ -153,10 +153,24 @@ namespace CareTour.Tests
                 Type(": 7834", office.Port.ToString());
             }
             Wait("PIN eingeben");
-            foreach (var digit in Office.Pin)
-                Tap($"[{digit}]");
-            Tap("[OK]");
+            EnterPin(Office.Pin);
             return Wait("Sync erfolgreich abgeschlossen");
+        }
+
+        /// <summary>The PIN typed on the PIN page's keypad.</summary>
+        public string EnterPin(string pin)
+        {
+            foreach (var digit in pin)
+                Tap($"[{digit}]");
+            return Tap("[OK]");
+        }
+
+        /// <summary>Anna logged in, her visit at Meier's opened from the tour plan.</summary>
+        public string OpenVisit(Office office)
+        {
+            Login(office, "Anna");
+            Tap("[Tourenpl.]");
+            return Tap("Meier Kurt");
         }
 
         /// <summary>Rows of the phone's database.</summary>

@@ -21,15 +21,11 @@ namespace CareTour.Tests
 
             phone.Tap("| Carl |");
             Assert.Contains("PIN eingeben", phone.Screen);
-            foreach (var digit in "1111")
-                phone.Tap($"[{digit}]");
-            phone.Tap("[OK]");
+            phone.EnterPin("1111");
             Assert.Contains("| Anna |", phone.Screen);
 
             phone.Tap("| Carl |");
-            foreach (var digit in "4711")
-                phone.Tap($"[{digit}]");
-            phone.Tap("[OK]");
+            phone.EnterPin("4711");
             Assert.Contains("=== Carl, Dorn (CD)", phone.Screen);
             phone.Tap("[Abmelden]");
             Assert.Contains("| Anna |", phone.Screen);
@@ -47,9 +43,7 @@ namespace CareTour.Tests
 
             // The stamp left open when the app ended is closed at the next login.
             db.Tap("| Carl |");
-            foreach (var digit in "4711")
-                db.Tap($"[{digit}]");
-            db.Tap("[OK]");
+            db.EnterPin("4711");
             Assert.NotEqual("", Log(db)[1].String("Ende"));
         }
 
@@ -81,9 +75,7 @@ namespace CareTour.Tests
         {
             using var office = new Office().Seed();
             using var phone = new Handset(office);
-            phone.Login(office, "Anna");
-            phone.Tap("[Tourenpl.]");
-            phone.Tap("Meier Kurt");
+            phone.OpenVisit(office);
             Assert.Contains("» Wählen: 030111", phone.Tap("030111"));
             phone.Tap("Bild ic_more_vert_black");
             Assert.Contains("» Karte: Hauptstr. 1 12345 Musterstadt", phone.Do("answer Karte anzeigen"));

@@ -13,9 +13,7 @@ namespace CareTour.Tests
             phone.Tap("[Sync]");
             phone.Type("Eingabe \"\":", "localhost");
             phone.Type(": 7834", office.Port.ToString());
-            foreach (var digit in "9999")
-                phone.Tap($"[{digit}]");
-            phone.Tap("[OK]");
+            phone.EnterPin("9999");
             phone.Wait("Sync fehlerhaft abgeschlossen");
             Assert.Contains("Anmeldung abgelehnt, PIN falsch", phone.Screen);
         }
@@ -28,9 +26,7 @@ namespace CareTour.Tests
 VALUES ('00000000-0000-4000-8000-0000000000e9', '00000000-0000-4000-8000-0000000000a1', @datum, 1, '[{""X"":1.0,""Y"":1.0}]', @datum, 0)",
                 Database.P("@datum", DateTime.Today));
             using var phone = new Handset(office);
-            phone.Login(office, "Anna");
-            phone.Tap("[Tourenpl.]");
-            phone.Tap("Meier Kurt");
+            phone.OpenVisit(office);
             phone.Tap("[Start]");
             phone.Tap("LK01");
             phone.Tap("[Zurück]");
