@@ -200,7 +200,7 @@ namespace CareTour.Phone
             return elements.TryGetValue(n, out var element) ? element : null;
         }
 
-        /// <summary>Carries out one command on the main thread; returns false for quit.</summary>
+        /// <summary>Carries out one command; runs on the main thread.</summary>
         public void Execute(string line)
         {
             var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
