@@ -48,9 +48,11 @@ namespace CareTour.Tests
             return db.Execute(sql, args);
         }
 
-        public List<ReaderItem> Rows(string sql, params object[] args)
+        public List<ReaderItem> Rows(string sql, params object[] args) => Read(DbPath, sql, args);
+
+        internal static List<ReaderItem> Read(string path, string sql, object[] args)
         {
-            using var db = new SQLiteConnection(DbPath);
+            using var db = new SQLiteConnection(path);
             return db.ExecuteReader<ReaderItem>(sql, args);
         }
 
@@ -174,11 +176,7 @@ namespace CareTour.Tests
         }
 
         /// <summary>Rows of the phone's database.</summary>
-        public List<ReaderItem> Rows(string sql, params object[] args)
-        {
-            using var db = new SQLiteConnection(Path.Combine(DataDir, Database.DefaultFileName));
-            return db.ExecuteReader<ReaderItem>(sql, args);
-        }
+        public List<ReaderItem> Rows(string sql, params object[] args) => Office.Read(Path.Combine(DataDir, Database.DefaultFileName), sql, args);
 
         /// <summary>First sync, then the employee's row tapped on the start page (no PIN).</summary>
         public string Login(Office office, string name)
