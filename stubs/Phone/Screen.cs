@@ -97,7 +97,7 @@ namespace CareTour.Phone
                     Add($"Karussell {carousel.Position + 1}/{carousel.Count}", _ => { }, carousel);
                     break;
                 case Button button:
-                    Add($"[{button.Text}]{Off(button)}", _ => button.SendClicked(), button);
+                    Add($"[{button.Text}]{Off(button)}", _ => { button.SendPressed(); button.SendReleased(); button.SendClicked(); }, button);
                     return;
                 case SearchBar search:
                     Add($"Suche \"{search.Placeholder}\": {search.Text}", _ => { }, search);

@@ -63,17 +63,22 @@ namespace CareTour.Tests
         {
             using var office = new Office().Seed();
             using var phone = new Handset(office);
-            phone.Login(office, "Anna");
+            phone.OpenVisit(office);
+            phone.Tap("[Start]");
+            phone.Tap("[Zurück]");
             phone.Tap("[Fahrtenb.]");
             phone.Tap("[Fahrzeug wählen...]");
             phone.Do("answer B-CT 100");
-            Assert.Contains("Eingabe \"\": 12000", phone.Screen);
+            Assert.Contains("Eingabe \"\": 12001", phone.Do($"tap {phone.Find("Endwert") + 3}"));
             phone.Do($"type {phone.Find("Endwert") + 2} 12042");
             phone.Tap("[OK]");
+            phone.Tap("[Fahrtenb.]");
+            phone.Do($"type {phone.Find("Endwert") + 2} 12050");
+            phone.Tap("[OK]");
 
-            var trip = phone.Rows("SELECT * FROM Fahrtenbuch").Single();
-            Assert.Equal((12000.0, 12042.0, "D"), (trip.Double("kmVon"), trip.Double("kmBis"), trip.String("Typ")));
-            Assert.Equal(12042.0, phone.Rows("SELECT kmStand FROM Fahrzeuge").Single().Double("kmStand"));
+            var trips = phone.Rows("SELECT * FROM Fahrtenbuch ORDER BY kmVon");
+            Assert.Equal(new[] { (12000.0, 12042.0, "D"), (12042.0, 12050.0, "D") }, trips.Select(t => (t.Double("kmVon"), t.Double("kmBis"), t.String("Typ"))));
+            Assert.Equal(12050.0, phone.Rows("SELECT kmStand FROM Fahrzeuge").Single().Double("kmStand"));
         }
 
         [Fact]

@@ -207,7 +207,7 @@ CREATE TABLE IF NOT EXISTS [Fahrtenbuch] (
  [kmVon] REAL,
  [kmBis] REAL
 );
-CREATE UNIQUE INDEX IF NOT EXISTS [Fahrtenbuch_Key] ON [Fahrtenbuch] ([FahrzeugID], [DatumVon]);
+CREATE UNIQUE INDEX IF NOT EXISTS [Fahrtenbuch_Key] ON [Fahrtenbuch] ([FahrzeugID], [DatumVon], [kmVon]);
 
 CREATE TABLE IF NOT EXISTS [Pflegeprozess] (
  _id INTEGER PRIMARY KEY AUTOINCREMENT,
