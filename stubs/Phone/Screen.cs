@@ -109,10 +109,10 @@ namespace CareTour.Phone
                     Add($"Schalter: {(sw.IsToggled ? "an" : "aus")}{Off(sw)}", _ => sw.IsToggled = !sw.IsToggled, sw);
                     return;
                 case DatePicker date:
-                    Add($"Datum: {date.Date:yyyy-MM-dd}{Off(date)}", _ => { }, date);
+                    Add($"Datum: {date.Date.ToString(date.Format)}{Off(date)}", _ => { }, date);
                     return;
                 case TimePicker time:
-                    Add($"Zeit: {time.Time:hh\\:mm}{Off(time)}", _ => { }, time);
+                    Add($"Zeit: {DateTime.Today.Add(time.Time).ToString(time.Format)}{Off(time)}", _ => { }, time);
                     return;
                 case ListView list:
                     WalkList(list);

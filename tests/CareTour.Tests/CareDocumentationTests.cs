@@ -9,6 +9,7 @@ namespace CareTour.Tests
         public void FormIsSavedListedSentToTheOfficeAndFetchedBackAsNotNew()
         {
             using var office = new Office().Seed();
+            office.Sql("INSERT INTO Pflegeprozess (ProzessID, AccountID, Kennung, Datum, fields) VALUES ('00000000-0000-4000-8000-0000000000f1', '00000000-0000-4000-8000-0000000000a1', '1303', @datum, '{}')", Database.P("@datum", DateTime.Today));
             using var phone = new Handset(office);
             phone.OpenVisit(office);
             phone.Tap("[Pflegedoku]");
@@ -26,7 +27,7 @@ namespace CareTour.Tests
             phone.Wait("Sync erfolgreich abgeschlossen");
 
             var sent = PflegeProzess.Load(office.Rows("SELECT * FROM Pflegeprozess").Single());
-            Assert.Equal(("1303", "Bad", true), (sent.Kennung, sent.fields["Txt101"], sent.fields["Chk1001"]));
+            Assert.Equal(("1303", "Bad", true, null), (sent.Kennung, sent.fields["Txt101"], sent.fields["Chk1001"], sent.fields["Date4111"]));
             Assert.Equal(0, phone.Rows("SELECT Neu FROM Pflegeprozess").Single().Int("Neu"));
 
             phone.Do("back");
@@ -55,6 +56,10 @@ namespace CareTour.Tests
             var request = "{\"Item1\":\"00000000-0000-4000-8000-0000000000a1\",\"Item2\":\"00000000-0000-4000-8000-00000000000a\",\"Item3\":\"1202\",\"Item4\":\"[]\"}";
             Assert.Contains("» Formular-App: " + request, phone.Screen);
             Assert.Contains("! Meldung \"result from external call\": " + request, phone.Screen);
+            phone.Do("answer OK");
+            phone.Do("back");
+            phone.Tap("Meier Kurt");
+            Assert.Single(phone.Tap("[Formulare]").Split('\n'), l => l.Contains("result from external call"));
         }
     }
 }

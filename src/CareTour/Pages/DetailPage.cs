@@ -225,6 +225,9 @@ namespace CareTour.Pages
 
 		protected async override void OnPopped()
 		{
+			// A closed page no longer takes the answers of the page opened after it.
+			MessagingCenter.Unsubscribe<Application, bool>(this, Common.CHECK_DOCUMENTATION);
+			MessagingCenter.Unsubscribe<Application, string>(this, Common.EXTRA_JSON);
 			if (started)
 			{
 				// Leaving the page while tracking stops the running entry. Passing an empty

@@ -334,7 +334,8 @@ namespace CareTour.Views
 
 		protected DatePicker Date(FormularSeite seite, int key, bool isEnabled = true)
 		{
-			var date = new DatePicker() { HorizontalOptions = LayoutOptions.Fill, IsEnabled = isEnabled };
+			// MinValue stands for no date, so the picker must not raise it to its default minimum.
+			var date = new DatePicker() { HorizontalOptions = LayoutOptions.Fill, IsEnabled = isEnabled, MinimumDate = DateTime.MinValue };
 			date.DateSelected += (s, e) => 
 			{
 				if (quiet) return;
