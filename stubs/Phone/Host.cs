@@ -1,6 +1,5 @@
 // Phone stand-in: the host's DependencyService parts, doing their work on this machine. The maps
 // app, the package installer, the dialer and the other device parts are shown as lines.
-using System.IO.Compression;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using CareTour.Data;
@@ -92,21 +91,9 @@ namespace CareTour.Phone
 
         public void InstallUpdate() => show("Installation: " + UpdatePath + " (" + new FileInfo(UpdatePath).Length + " Bytes)");
 
-        public byte[] Compress(byte[] data)
-        {
-            using var output = new MemoryStream();
-            using (var gzip = new GZipStream(output, CompressionLevel.Optimal))
-                gzip.Write(data, 0, data.Length);
-            return output.ToArray();
-        }
+        public byte[] Compress(byte[] data) => GZip.Compress(data);
 
-        public byte[] Decompress(byte[] data)
-        {
-            using var input = new GZipStream(new MemoryStream(data), CompressionMode.Decompress);
-            using var output = new MemoryStream();
-            input.CopyTo(output);
-            return output.ToArray();
-        }
+        public byte[] Decompress(byte[] data) => GZip.Decompress(data);
 
         public bool Exists(string path) => File.Exists(path);
 
