@@ -16,6 +16,7 @@ namespace CareTour.Tests
             phone.Tap("Sturzereignisprotokoll");
             Assert.Contains("Karussell 1/1", phone.Screen);
             phone.Tap("[ ] ja");
+            Assert.Contains("Zeit: 07:45", phone.Do($"time {phone.Find("Zeit: ...")} 07:45"));
             phone.Do($"type {phone.Find("Patient aufgefunden - wo?") + 1} Bad");
             phone.Tap("[Speichern]");
             Assert.Contains("1303 | Sturzereignisprotokoll (1)", phone.Screen);

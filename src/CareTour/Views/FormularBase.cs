@@ -339,6 +339,7 @@ namespace CareTour.Views
 			date.DateSelected += (s, e) => 
 			{
 				if (quiet) return;
+				date.Format = "dd.MM.yyyy";
 				DateSelected(seite,key);
 				SetDirty(true);
 			};
@@ -355,6 +356,7 @@ namespace CareTour.Views
 				if (quiet) return;
 				if (e.PropertyName == TimePicker.TimeProperty.PropertyName)
 				{
+					time.Format = "HH:mm";
 					TimeSelected(seite, key);
 					SetDirty(true);
 				}
