@@ -103,16 +103,21 @@ namespace CareTour.Phone
 
         public void OpenUriAction(Uri uri) => Console.WriteLine("» Öffnen: " + uri);
 
+        /// <summary>The number of timers whose callback has not yet returned false.</summary>
+        public static int RunningTimers;
+
         /// <summary>The callback runs on the main thread until it returns false.</summary>
         public void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             Timer timer = null;
+            Interlocked.Increment(ref RunningTimers);
             timer = new Timer(_ => main.Enqueue(() =>
             {
                 if (timer != null && !callback())
                 {
                     timer.Dispose();
                     timer = null;
+                    Interlocked.Decrement(ref RunningTimers);
                 }
             }, counts: false), null, interval, interval);
         }

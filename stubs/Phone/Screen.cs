@@ -265,6 +265,9 @@ namespace CareTour.Phone
                     if (!scanner.Scan(rest))
                         Console.WriteLine("» Kein Code erkannt");
                     break;
+                case "timers":
+                    Console.WriteLine($"» Timer: {PlatformServices.RunningTimers} laufen");
+                    break;
                 default:
                     throw new ArgumentException("Unbekannter Befehl: " + parts[0]);
             }

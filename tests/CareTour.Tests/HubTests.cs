@@ -35,6 +35,7 @@ namespace CareTour.Tests
             Assert.Contains("Dr. Huber Hans / Praxisweg 5 / 12345 Musterstadt", phone.Tap("Dr. Huber"));
             phone.Do("answer OK");
             phone.Do("back");
+            Assert.Contains("» Timer: 2 laufen", phone.Do("timers"));
 
             phone.Tap("[Touren]");
             phone.Tap("Carl Dorn (CD)");

@@ -95,11 +95,15 @@ namespace CareTour.Tests
             phone.Tap("Einkaufen");
             phone.Tap("[OK]");
             phone.Tap("[Zurück]");
+            Assert.Contains("» Timer: 3 laufen", phone.Do("timers"));
 
             phone.Tap("[Bemerkung]");
             phone.Tap("[Vorl.]");
             phone.Do("answer Stau");
             phone.Tap("[Speichern]");
+            phone.Tap("[Unterschr.]");
+            phone.Tap("[Zurück]");
+            Assert.Empty(phone.Rows("SELECT * FROM Unterschrift"));
             phone.Tap("[Unterschr.]");
             phone.Do("sign 10,10 50,60 90,20");
             phone.Tap("[OK]");

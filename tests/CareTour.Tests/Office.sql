@@ -13,7 +13,7 @@ INSERT INTO Tourenplan (TourenplanID, TourID, MitarbeiterID, AccountID, HB, Datu
  ('00000000-0000-4000-8000-0000000000b3', '00000000-0000-4000-8000-0000000000f1', '00000000-0000-4000-8000-00000000000a', '00000000-0000-4000-8000-0000000000a2', 2, strftime('%Y-%m-%dT10:00:00.000', 'now', 'localtime', '-1 day'), 15, 3, NULL, NULL),
  ('00000000-0000-4000-8000-0000000000b4', '00000000-0000-4000-8000-0000000000f1', '00000000-0000-4000-8000-00000000000a', '00000000-0000-4000-8000-0000000000a1', 2, strftime('%Y-%m-%dT11:00:00.000', 'now', 'localtime', '+1 day'), 25, 3, NULL, NULL);
 INSERT INTO ArtDerVersorgung (LEX, KEY_AV, Text1) VALUES (11, 'LK', 'Leistungskomplexe'), (11, 'HW', 'Hauswirtschaft');
-INSERT INTO ArtDerLeistung (LEX, KEY_AV, KEY_AL, Text1) VALUES (11, 'LK', '01', 'Kleine Körperpflege'), (11, 'LK', '02', 'Große Körperpflege'), (11, 'HW', '15', 'Einkaufen');
+INSERT INTO ArtDerLeistung (LEX, KEY_AV, KEY_AL, Text1) VALUES (11, 'LK', '01', 'Kleine Körperpflege'), (11, 'LK', '02', 'Große Körperpflege'), (11, 'HW', '15', 'Einkaufen'), (11, 'HW', '01', 'Wäsche waschen');
 INSERT INTO Leistungen (TourenplanID, LEX, KEY_AV, KEY_AL, Anzahl) VALUES
  ('00000000-0000-4000-8000-0000000000b1', 11, 'LK', '01', 1), ('00000000-0000-4000-8000-0000000000b1', 11, 'LK', '02', 1);
 INSERT INTO Kontakte (AccountID, Text1, Tel1) VALUES ('00000000-0000-4000-8000-0000000000a1', 'Tochter Petra', '030999');

@@ -14,6 +14,8 @@ namespace CareTour.Tests
             using var phone = new Handset(office);
             phone.Tap("[Sync]");
             phone.Tap("[QR]");
+            Assert.Contains("Servername", phone.Do("back"));
+            phone.Tap("[QR]");
             Assert.Contains("Kamera (scannt)", phone.Screen);
             phone.Do("scan " + QrImage($"https://localhost:{office.Port}/CareTourSync/#{Office.Pin}"));
             phone.Wait("Sync erfolgreich abgeschlossen");

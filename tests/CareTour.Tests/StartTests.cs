@@ -22,6 +22,7 @@ namespace CareTour.Tests
             phone.Type("Suche \"", "Carl");
             Assert.DoesNotContain("Anna", phone.Screen);
             Assert.Contains("Carl", phone.Screen);
+            Assert.Contains("Anna", phone.Tap("[Suchen]"));
 
             phone.Tap("[Über...]");
             Assert.Contains("Letzter Sync: " + DateTime.Today.ToString("dd.MM.yyyy"), phone.Screen);

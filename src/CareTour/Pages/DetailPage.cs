@@ -46,6 +46,7 @@ namespace CareTour.Pages
 
 		private Arguments args = new Arguments();
 		private bool started;
+		private bool timerRunning;
 		private DateTime planDatumUhr = DateTime.MinValue;
 		private string punkteJSON;
 
@@ -231,9 +232,14 @@ namespace CareTour.Pages
 			if (started)
 			{
 				// Leaving the page while tracking stops the running entry. Passing an empty
-				// account, -1 and 18 is the same stop call used by the Stop button.
-				await Core.Start(Guid.Empty, -1, 18);
-				started = false;
+				// account, -1 and 18 is the same stop call used by the Stop button. A failure
+				// leaves started set.
+				try
+				{
+					await Core.Start(Guid.Empty, -1, 18);
+					started = false;
+				}
+				catch (Exception) { }
 			}
 		}
 
@@ -435,9 +441,16 @@ WHERE TourenplanID=@tourenplanID
 			// beep before closing.
 			if (started)
 			{
-				await Core.Start(Guid.Empty, -1, 18);
-				started = false;
-				nextBeep = DateTime.MaxValue;
+				try
+				{
+					await Core.Start(Guid.Empty, -1, 18);
+					started = false;
+					nextBeep = DateTime.MaxValue;
+				}
+				catch (Exception ex)
+				{
+					await DisplayAlert("Fehler", ex.Message, Common.OK);
+				}
 			}
 			await Close();
 		}
@@ -778,8 +791,9 @@ AND COALESCE(Anzahl, 0)<>0
 					nextBeep = DateTime.MaxValue;
 				}
 
-				// This timer ends itself through TimerFunction returning IsVisible.
-				Device.StartTimer(new TimeSpan(0, 0, 1), TimerFunction);
+				// One timer at a time; it ends itself through TimerFunction returning IsVisible.
+				if (!timerRunning) Device.StartTimer(new TimeSpan(0, 0, 1), TimerFunction);
+				timerRunning = true;
 
 				if (!Database.Default.Options.AutoLeistungen)
 				{
@@ -802,7 +816,8 @@ AND COALESCE(Anzahl, 0)<>0
 			{
 				backButton.Text = "Stopp";
 				backButton.IsVisible = true;
-				Device.StartTimer(new TimeSpan(0, 0, 1), TimerFunction);
+				if (!timerRunning) Device.StartTimer(new TimeSpan(0, 0, 1), TimerFunction);
+				timerRunning = true;
 				return;
 			}
 
@@ -1045,9 +1060,9 @@ LIMIT 1
 				startDauer.Text = ex.Message;
 			}
 
-			// Returning IsVisible keeps the timer running only while the page is visible.
-			// FillFields starts a new timer whenever a started page appears again.
-			return IsVisible;
+			// Returning IsVisible keeps the timer running until the page is closed; FillFields
+			// starts one again only when none runs.
+			return timerRunning = IsVisible;
 		}
 
 		#endregion private auxilliary methods

@@ -33,6 +33,7 @@ namespace CareTour.Pages
     private static readonly string DIENSTLICH = "D";
 
     private bool buttonPressed;
+    private int pressCount;
 
     private Guid fahrzeugID = Guid.Empty;
     private string mTyp = DIENSTLICH;
@@ -209,8 +210,10 @@ ORDER BY Text1
     private async void Button_Pressed(object sender, EventArgs e)
     {
       buttonPressed = true;
+      var press = ++pressCount;
       var delay = 500;
-      while (buttonPressed)
+      // A new press ends the loop of the one before.
+      while (buttonPressed && press == pressCount)
       {
         Button_Clicked(sender, e);
         await Task.Delay(delay);

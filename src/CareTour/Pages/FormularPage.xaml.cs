@@ -216,6 +216,8 @@ ORDER BY Datum DESC
           Database.P("@accountID", args.AccountID),
           Database.P("@kennung", args.Kennung)
           );
+        // Filled anew on every appearance.
+        pages.Clear();
         // A client with no stored forms of this code starts with one new blank form.
         if ((items == null) || (items.Count < 1))
         {

@@ -10,6 +10,7 @@ namespace CareTour.Pages {
 	public class HubPage : AwaitablePage {
 		private Label loginDate;
 		private Label loginDauer;
+		private bool timerRunning;
 
 		private Button tourenplanButton;
 		private Button tourinfoButton;
@@ -76,7 +77,6 @@ namespace CareTour.Pages {
 					{ zeitungButton, 1, 1 },
 					{ vertretungButton, 2, 1 },
 					{ mitarbeiterButton, 0, 2 },
-					{ aerzteButton, 0, 2 },
 					{ tourenButton, 2, 2 },
 					{ aerzteButton, 0, 3 },
 					{ sonstigeButton, 1, 3 },
@@ -156,8 +156,8 @@ namespace CareTour.Pages {
 			await p.ShowAsync();
 		}
 		/// <summary>
-		/// Runs on every appearance, so returning from a sub page refreshes the title and starts
-		/// another one second timer.
+		/// Runs on every appearance, so returning from a sub page refreshes the title; the one second
+		/// timer is started only when none runs.
 		/// </summary>
 		private async void FillFields() {
 			try {
@@ -171,7 +171,8 @@ namespace CareTour.Pages {
 			} catch (Exception x) {
 				await DisplayAlert("Fehler", x.Message, Common.OK);
 			}
-			Device.StartTimer(new TimeSpan(0, 0, 1), TimerFunction);
+			if (!timerRunning) Device.StartTimer(new TimeSpan(0, 0, 1), TimerFunction);
+			timerRunning = true;
 		}
 		/// <summary>
 		/// Fires once per second. Returning IsVisible stops the timer once the page is no longer
@@ -190,15 +191,14 @@ namespace CareTour.Pages {
 					loginDauer.Text = string.Format("{0:000} {1}", duration.Days, loginDauer.Text);
 					loginDauer.TextColor = Color.Yellow;
 				}
-				// Core.Tick is driven by this timer, so it runs only while the start screen is
-				// visible.
+				// Core.Tick is driven by this timer, so it runs while the hub is open.
 				Core.Tick();
 			} catch (Exception x) {
 				// Errors go into the duration label instead of an alert, so a failing tick does
 				// not open a dialog every second.
 				loginDauer.Text = x.Message;
 			}
-			return IsVisible;
+			return timerRunning = IsVisible;
 		}
 	}
 }

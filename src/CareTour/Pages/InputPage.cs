@@ -141,8 +141,9 @@ namespace CareTour.Pages {
 				if (inResize) {
 					return;
 				}
+				var text = backButton.Text;
 				backButton.Text = null;
-				backButton.Text = Common.BACK;
+				backButton.Text = text;
 			};
 		}
 		private void InputPage_Appearing(object sender, EventArgs e) {
@@ -273,7 +274,9 @@ namespace CareTour.Pages {
 				}
 			},
 			async (error) => {
-				// Timeout errors are ignored silently; other errors are shown to the user.
+				// An error ends recognition. Timeout errors are ignored silently; other errors are
+				// shown to the user.
+				micImage.ForegroundColor = Theme.InactiveMic;
 				if (!string.IsNullOrEmpty(error) && error.IndexOf("timeout", StringComparison.CurrentCultureIgnoreCase) < 0) {
 					await DisplayAlert("Spracherkennung", error, Common.OK);
 				}

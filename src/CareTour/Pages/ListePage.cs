@@ -1485,7 +1485,7 @@ al.Text1 AS Text2,
 l.KEY_AV AS Sort
 FROM Leistungen l
 LEFT JOIN ArtDerLeistung al
-ON al.KEY_AL=l.KEY_AL
+ON al.KEY_AL=l.KEY_AL AND al.KEY_AV=l.KEY_AV
 WHERE l.TourenplanID=@tourenplanID;
 ";
                 var items = await Database.Default.List(sql,

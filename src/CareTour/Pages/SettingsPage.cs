@@ -14,6 +14,7 @@ namespace CareTour.Pages
 		readonly Entry portEntry;
 		readonly Switch autoSyncSwitch;
 		public string PIN;
+		TaskCompletionSource<string> tcs;
 		#endregion
 
 
@@ -157,6 +158,20 @@ namespace CareTour.Pages
 		{
 			SaveSettings();
 		}
+
+		/// <summary>
+		/// Back while the camera shows ends the scan without a code and brings the form back.
+		/// </summary>
+		protected override bool OnBackButtonPressed()
+		{
+			if (Content is ZXingScannerView zxing)
+			{
+				zxing.IsScanning = false;
+				tcs.TrySetResult(null);
+				return true;
+			}
+			return base.OnBackButtonPressed();
+		}
 		#endregion
 
 
@@ -183,7 +198,7 @@ namespace CareTour.Pages
 		{
 			try
 			{
-				var tcs = new TaskCompletionSource<string>();
+				tcs = new TaskCompletionSource<string>();
 
 				var barCodeScanningOptions = MobileBarcodeScanningOptions.Default;
 				barCodeScanningOptions.PossibleFormats = new List<ZXing.BarcodeFormat>
@@ -210,8 +225,7 @@ namespace CareTour.Pages
 				Content = zxing;
 				zxing.IsScanning = true;
 
-				// Nothing completes this task except a scan result, so the page waits here until a
-				// code is read.
+				// A scan result or back completes this task; back gives no code.
 				var uri = await tcs.Task;
 
 				// The previous content is restored before any checks, so a rejected code still

@@ -143,8 +143,12 @@ namespace CareTour.Pages
 		{
 			if (started)
 			{
-				await Core.Start(Guid.Empty, -1, (int)eZeittyp.SonstigeArbeitszeit);
-				started = false;
+				try
+				{
+					await Core.Start(Guid.Empty, -1, (int)eZeittyp.SonstigeArbeitszeit);
+					started = false;
+				}
+				catch (Exception) { }
 			}
 		}
 		#endregion
@@ -179,23 +183,29 @@ namespace CareTour.Pages
 					b.IsEnabled = false;
 				bemerkungButton.IsEnabled = true;
 				backButton.Text = "Stopp";
+
+				// Only a successful start starts the timer.
+				Device.StartTimer(new TimeSpan(0, 0, 1), TimerFunction);
 			}
 			catch (Exception ex)
 			{
 				await DisplayAlert("Fehler", ex.Message, Common.OK);
 			}
-
-			// The timer starts even when Core.Start failed, then showing the time since whatever
-			// StartDateTime Core holds.
-			Device.StartTimer(new TimeSpan(0, 0, 1), TimerFunction);
 		}
 
 		async void BackButton_Clicked(object sender, EventArgs e)
 		{
 			if (started)
 			{
-				await Core.Start(Guid.Empty, -1, (int)eZeittyp.SonstigeArbeitszeit);
-				started = false;
+				try
+				{
+					await Core.Start(Guid.Empty, -1, (int)eZeittyp.SonstigeArbeitszeit);
+					started = false;
+				}
+				catch (Exception ex)
+				{
+					await DisplayAlert("Fehler", ex.Message, Common.OK);
+				}
 			}
 			await Close();
 		}

@@ -130,14 +130,14 @@ namespace CareTour.Pages
                 Icon = "search.png",
                 Order = ToolbarItemOrder.Primary,
             };
-            // Hiding the search bar also clears its text, which fires TextChanged while the bar is
-            // already invisible, so the filter is not reapplied there.
+            // Hiding the search bar also clears its text first, so TextChanged still sees the bar
+            // and shows the whole list again.
             searchItem.Clicked += (s, e) =>
             {
                 if(searchBar.IsVisible)
                 {
-                    searchBar.IsVisible = false;
                     searchBar.Text = null;
+                    searchBar.IsVisible = false;
                 }
                 else
                 {

@@ -148,7 +148,7 @@ namespace CareTour.Pages
 
         /// <summary>
         /// The finally block always marks the page done, restores navigation and shows the result,
-        /// even when Sync.DoSync throws; the exception still propagates to the Appearing handler.
+        /// even when Sync.DoSync throws; the exception's message is shown as a status line.
         /// </summary>
         private async Task DoSync()
         {
@@ -169,6 +169,10 @@ namespace CareTour.Pages
                 logLabel.Text = null;
 
                 success = await Sync.DoSync(this, Status);
+            }
+            catch (Exception ex)
+            {
+                Status(ex.Message);
             }
             finally
             {

@@ -289,7 +289,8 @@ namespace CareTour.Pages
 
                 }, async (error) =>
                 {
-                    // Timeout errors come from silence and are not shown.
+                    // An error ends dictation. Timeout errors come from silence and are not shown.
+                    this.micImage.ForegroundColor = Theme.InactiveMic;
                     if (string.IsNullOrEmpty(error) == false &&
                         error.IndexOf("timeout", StringComparison.CurrentCultureIgnoreCase) < 0) // Timeouts ignorieren (Stille)
                     {

@@ -130,9 +130,10 @@ namespace CareTour.Pages
 
         private async void BackButton_Clicked(object sender, EventArgs e)
         {
-            // A disabled pad still shows the earlier signature, so the result stays CANCEL and
-            // Points and ImageData are left unchanged.
-            if (this.signature.IsEnabled == true)
+            // A disabled pad still shows the earlier signature, and a button still reading back
+            // means nothing was drawn or cleared, so the result stays CANCEL and Points and
+            // ImageData are left unchanged.
+            if (this.signature.IsEnabled == true && this.backButton.Text == Common.OK)
             {
                 try
                 {
@@ -142,7 +143,7 @@ namespace CareTour.Pages
 
                     this.Points = this.signature.Points;
 
-                    var stream = await this.signature.GetImageStreamAsync(SignatureImageFormat.Png, true, true);
+                    using var stream = await this.signature.GetImageStreamAsync(SignatureImageFormat.Png, true, true);
                     if (stream != null)
                     {
                         byte[] bytes = new byte[stream.Length];

@@ -195,11 +195,10 @@ namespace CareTour.Views
             vierterTeil.AddChild(Chk(seite, 127, "Schmerzen"), 2, 0, 1, 2);
             vierterTeil.AddChild(Lbl(seite, "Körperteil", 10), 2, 2, 1, 1);
             vierterTeil.AddChild(Txt(seite, 128), 2, 3, 1, 3);
-            // This row reuses keys 127 and 128 from the row above, so both rows show and edit the
-            // same values.
-            vierterTeil.AddChild(Chk(seite, 127, "Schmerzen"), 3, 0, 1, 2);
+            // The second pain row has its own key 137, so it keeps a second body part.
+            vierterTeil.AddChild(Chk(seite, 137, "Schmerzen"), 3, 0, 1, 2);
             vierterTeil.AddChild(Lbl(seite, "Körperteil", 10), 3, 2, 1, 1);
-            vierterTeil.AddChild(Txt(seite, 128), 3, 3, 1, 3);
+            vierterTeil.AddChild(Txt(seite, 137), 3, 3, 1, 3);
             vierterTeil.AddChild(Chk(seite, 129, "Platzwunde"), 4, 0, 1, 2);
             vierterTeil.AddChild(Lbl(seite, "Körperteil", 10), 4, 2, 1, 1);
             vierterTeil.AddChild(Txt(seite, 130), 4, 3, 1, 3);
