@@ -77,7 +77,7 @@ WHERE MitarbeiterID=@mitarbeiterID
             }
             catch (Exception ex)
             {
-                await (source as Page)?.DisplayAlert("Fehler", ex.Message, Common.OK);
+                await ((source as Page)?.DisplayAlert("Fehler", ex.Message, Common.OK) ?? Task.CompletedTask);
             }
 
             return false;
@@ -169,20 +169,19 @@ AND DATETIME(Anfang)=@anfang
                 var columnList = Database.Default.TableInfo("Log");
                 if (columnList != null)
                 {
+                    var hasTrace = false;
                     foreach (var c in columnList)
                     {
                         if (String.Equals(c, "Trace", StringComparison.CurrentCultureIgnoreCase))
                         {
-                            // This return also skips the Uebergabe check below, so Uebergabe is
-                            // only upgraded when Log lacked the column.
-                            return;
+                            hasTrace = true;
                         }
                     }
 
                     var sql = @"
 ALTER TABLE Log ADD COLUMN Trace
 ";
-                    Database.Default.Execute(sql);
+                    if (!hasTrace) Database.Default.Execute(sql);
                 }
             }
             catch (Exception ex)
@@ -387,8 +386,8 @@ WHERE AccountID=@accountID
             catch (Exception ex)
             {
                 // An error is only reported when source sits under a Page; otherwise GetParent
-                // returns null.
-                await source.GetParent<Page>().DisplayAlert("Fehler", ex.Message, Common.OK);
+                // returns null and nothing is shown.
+                await (source.GetParent<Page>()?.DisplayAlert("Fehler", ex.Message, Common.OK) ?? Task.CompletedTask);
             }
         }
 

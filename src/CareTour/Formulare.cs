@@ -74,7 +74,7 @@ AND (
   LENGTH(Kennung)=4
   OR SUBSTR(Kennung, 5, 2)='.1'
 )
-GROUP BY Kennung
+GROUP BY SUBSTR(Kennung, 1, 4)
 ";
       var pflegeprozesse = await Database.Default.List(sql, Database.P("@accountID", accountID));
       foreach (var f in list)

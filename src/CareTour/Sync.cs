@@ -85,6 +85,7 @@ namespace CareTour
 		{
 			Action<String> reportProgress = (progress) => { reportProgressLog?.Invoke(progress, true); };
 			Action<String> reportStatus = (status) => { reportProgressLog?.Invoke(status, false); };
+			DateTime nextAutoSync = NextAutoSync;
 
 			try
 			{
@@ -132,6 +133,11 @@ namespace CareTour
 				reportProgress("Daten für Upload vorbereiten");
 
 				String pdokuJsonUpload = await PreparePdoku(addMessage);
+				if (messages.Count > 0)
+				{
+					reportProgress(String.Join(Environment.NewLine, messages));
+					return false;
+				}
 
 				String uploadString = PrepareDatabaseForUpload(addMessage);
 
@@ -444,7 +450,11 @@ namespace CareTour
 				if (!String.IsNullOrEmpty(pdokuJsonDownload))
 				{
 					reportProgress("Pflegedokumentationen aktualisieren");
-					await SavePdoku(pdokuJsonDownload, addMessage);
+					if (await SavePdoku(pdokuJsonDownload, addMessage) == false)
+					{
+						reportProgress(String.Join(Environment.NewLine, messages));
+						return false;
+					}
 				}
 
 
@@ -517,6 +527,9 @@ namespace CareTour
 				// unlock database
 
 				Database.Default.Locked = false;
+
+				// auto-sync goes on as scheduled before
+				NextAutoSync = nextAutoSync;
 			}
 
 			return true;
@@ -1042,14 +1055,14 @@ namespace CareTour
 			return options.Message;
 		}
 
-		private static async Task SavePdoku(String pdokuJson, Action<String> addMessage)
+		private static async Task<Boolean> SavePdoku(String pdokuJson, Action<String> addMessage)
 		{
 			try
 			{
 				String sql =
 "\r\n" +
 "CREATE TABLE IF NOT EXISTS Pflegeprozess (\r\n" +
-"  _id INTEGER PRIMARY_KEY,\r\n" +
+"  _id INTEGER PRIMARY KEY,\r\n" +
 "  ProzessID TEXT,\r\n" +
 "  ParentID TEXT,\r\n" +
 "  AccountID TEXT,\r\n" +
@@ -1070,7 +1083,7 @@ namespace CareTour
 				Database.Default.Execute(sql);
 
 				if (String.IsNullOrEmpty(pdokuJson))
-					return;
+					return true;
 
 				List<PflegeProzess> proezsse = JsonConvert.DeserializeObject<List<PflegeProzess>>(pdokuJson);
 				foreach (PflegeProzess pp in proezsse)
@@ -1080,7 +1093,10 @@ namespace CareTour
 			{
 				String msg = ex.Message;
 				addMessage("Empfangene Pflegedokumentationen korrupt");
+				return false;
 			}
+
+			return true;
 		}
 
 		private static async Task<String> PreparePdoku(Action<string> addMessage)

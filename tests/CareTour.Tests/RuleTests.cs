@@ -2,6 +2,7 @@ using System.Text;
 using CareTour.Data;
 using CareTour.Phone;
 using ICSharpCode.SharpZipLib.BZip2;
+using Newtonsoft.Json;
 using SQLite;
 using Xamarin.Forms;
 using Xunit;
@@ -46,6 +47,9 @@ namespace CareTour.Tests
             Assert.Equal(1.5, row["r"]);
             Assert.Equal(new byte[] { 1, 2 }, row["bytes"]);
             Assert.Equal("text", row["s"]);
+            var json = new ReaderItemJsonConverter();
+            var back = JsonConvert.DeserializeObject<ReaderItem>(JsonConvert.SerializeObject(row, json), json);
+            Assert.Equal((5_000_000_000L, 1), ((long)back["big"], (int)back["b"]));
             Assert.Equal("2026-12-14 10:11:12", db.ExecuteScalar<string>("SELECT DATETIME(d) FROM t"));
             Assert.Equal(guid, db.ExecuteScalar<Guid>("SELECT g FROM t WHERE s=@s", Database.P("@s", "text")));
             Assert.Equal(0, db.ExecuteScalar<int>("SELECT b FROM t WHERE s='none'"));
@@ -94,7 +98,7 @@ namespace CareTour.Tests
             Database.Default.Execute("DELETE FROM System");
             Database.Default.Execute("INSERT INTO System (Database, MandantID, Optionen) VALUES ('CareTour', @m, @o)",
                 Database.P("@m", Guid.Empty), Database.P("@o", " AllowSpeech=1; AutoLeistungen=0;HinweisTourenplan=2"));
-            var options = new Options();
+            var options = new Options(Database.Default);
             Assert.Equal((true, false, true), (options.AllowSpeech, options.AutoLeistungen, options.HinweisTourenplan));
             Assert.Equal((false, false, true), (options.AllowMaps, options.AutoEnableWiFi, options.BeepOnTime));
         }

@@ -10,7 +10,7 @@ namespace CareTour.Data
 {
     /// <summary>
     /// Wrapper around one lazily opened sqlite connection per database file. Every call throws
-    /// while Locked is set.
+    /// while Locked is set; calls on any thread take turns on the connection.
     /// </summary>
     public class Database
     {
@@ -33,6 +33,7 @@ namespace CareTour.Data
 
         Options mOptions;
         SQLiteConnection mConnection;
+        readonly object mConnectionLock = new object();
 
         public bool Locked { get; set; }
         public string DatabaseFileName { get; private set; }
@@ -43,7 +44,7 @@ namespace CareTour.Data
             {
                 if (this.mOptions == null)
                 {
-                    this.mOptions = new Options();
+                    this.mOptions = new Options(this);
                 }
                 return this.mOptions;
             }
@@ -90,10 +91,13 @@ namespace CareTour.Data
 
         public void Close()
         {
-            if (this.mConnection != null)
+            lock (this.mConnectionLock)
             {
-                this.mConnection.Close();
-                this.mConnection = null;
+                if (this.mConnection != null)
+                {
+                    this.mConnection.Close();
+                    this.mConnection = null;
+                }
             }
         }
 
@@ -101,23 +105,29 @@ namespace CareTour.Data
         {
             CheckLock();
 
-            SQLiteConnection conn = GetConnection();
+            lock (this.mConnectionLock)
+            {
+                SQLiteConnection conn = GetConnection();
 
-            return conn.Execute(sql, args);
+                return conn.Execute(sql, args);
+            }
         }
 
         public T Value<T>(string sql, params object[] args)
         {
             CheckLock();
 
-            SQLiteConnection conn = GetConnection();
+            lock (this.mConnectionLock)
+            {
+                SQLiteConnection conn = GetConnection();
 
-            return conn.ExecuteScalar<T>(sql, args);
+                return conn.ExecuteScalar<T>(sql, args);
+            }
         }
 
         /// <summary>
         /// List and Item check the lock on the calling thread, then run the query on a worker task
-        /// that shares the single connection with synchronous calls.
+        /// that takes its turn on the single connection with synchronous calls.
         /// </summary>
         public Task<List<ReaderItem>> List(string sql, params object[] args)
         {
@@ -125,9 +135,12 @@ namespace CareTour.Data
 
             return Task.Factory.StartNew(() =>
             {
-                SQLiteConnection conn = GetConnection();
+                lock (this.mConnectionLock)
+                {
+                    SQLiteConnection conn = GetConnection();
 
-                return conn.ExecuteReader<ReaderItem>(sql, args);
+                    return conn.ExecuteReader<ReaderItem>(sql, args);
+                }
             });
         }
 
@@ -137,10 +150,13 @@ namespace CareTour.Data
 
             return Task.Factory.StartNew(() =>
             {
-                SQLiteConnection conn = GetConnection();
+                lock (this.mConnectionLock)
+                {
+                    SQLiteConnection conn = GetConnection();
 
-                // Null when the query returns no row.
-                return conn.ExecuteReader<ReaderItem>(sql, args).FirstOrDefault();
+                    // Null when the query returns no row.
+                    return conn.ExecuteReader<ReaderItem>(sql, args).FirstOrDefault();
+                }
             });
         }
 
@@ -148,9 +164,12 @@ namespace CareTour.Data
         {
             CheckLock();
 
-            SQLiteConnection conn = GetConnection();
+            lock (this.mConnectionLock)
+            {
+                SQLiteConnection conn = GetConnection();
 
-            return conn.GetTableInfo(table).Select(c => c.Name).ToList();
+                return conn.GetTableInfo(table).Select(c => c.Name).ToList();
+            }
         }
 
         public static SQLiteCommand.Binding P(string name, object value)

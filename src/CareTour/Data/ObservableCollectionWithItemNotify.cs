@@ -45,6 +45,17 @@ namespace CareTour.Data
         }
 
         /// <summary>
+        /// Clear raises a Reset without OldItems, so the items are unsubscribed here first.
+        /// </summary>
+        protected override void ClearItems()
+        {
+            foreach (T item in this)
+                item.PropertyChanged -= this.item_PropertyChanged;
+
+            base.ClearItems();
+        }
+
+        /// <summary>
         /// A Reset carries no item, so listeners must reread the whole collection.
         /// </summary>
         void item_PropertyChanged(object sender, PropertyChangedEventArgs e)

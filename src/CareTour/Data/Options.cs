@@ -163,11 +163,14 @@ namespace CareTour.Data
             }
         }
 
+        readonly CareTour.Data.Database mDatabase;
+
         /// <summary>
         /// Initialisiert eine neue Instanz der <see cref="Options"/> Klasse.
         /// </summary>
-        public Options()
+        public Options(CareTour.Data.Database database)
         {
+            this.mDatabase = database;
             // Loads the settings at once, so constructing Options blocks on the database query.
             Reset();
         }
@@ -175,8 +178,8 @@ namespace CareTour.Data
         public void Reset()
         {
             // Blocks on the task with Result and uses only the row it returns; if the system table
-            // has no row, the item reads below cannot succeed.
-            ReaderItem item = CareTour.Data.Database.Default.Item("SELECT * FROM system").Result;
+            // has no row, the item is null and every property gets nz's default.
+            ReaderItem item = this.mDatabase.Item("SELECT * FROM system").Result;
             Database = item.String("Database");
             MandantID = item.Guid("MandantID");
             ServerPort = item.String("Server");

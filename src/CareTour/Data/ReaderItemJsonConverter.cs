@@ -32,9 +32,10 @@ namespace CareTour.Data
                 switch (prop.Value.Type)
                 {
                     case JTokenType.Integer:
-                        // Integers are read as Int32, so a JSON integer outside the Int32 range
-                        // throws here.
-                        item[prop.Name] = prop.Value.Value<Int32>();
+                        // Integers are read as the database gives them: Int32 when they fit, else
+                        // Int64.
+                        Int64 number = prop.Value.Value<Int64>();
+                        item[prop.Name] = (number >= Int32.MinValue && number <= Int32.MaxValue) ? (object)(Int32)number : number;
                         break;
                     case JTokenType.Float:
                         item[prop.Name] = prop.Value.Value<double>();
