@@ -113,11 +113,11 @@ namespace CareTour
 		internal async Task Load(Guid prozessID)
 		{
 			// Finds this page's record either as the given process itself or as a child of it,
-			// matched by the page's Kennung.
+			// matched by the page's Kennung or, as FormularPage lists it, that Kennung plus ".1".
 			string sql = @"
 SELECT ProzessID
 FROM Pflegeprozess
-WHERE Kennung=@kennung
+WHERE (Kennung=@kennung OR Kennung=(@kennung || '.1'))
 AND (
   ProzessID=@prozessID
   OR ParentID=@prozessID

@@ -10,7 +10,7 @@ namespace CareTour.Tests
         {
             using var office = new Office().Seed();
             office.Sql("INSERT INTO Pflegeprozess (ProzessID, AccountID, Kennung, Datum, fields) VALUES ('00000000-0000-4000-8000-0000000000f1', '00000000-0000-4000-8000-0000000000a1', '1303', @datum, '{}')", Database.P("@datum", DateTime.Today));
-            office.Sql("INSERT INTO Pflegeprozess (ProzessID, AccountID, Kennung, Datum, fields) VALUES ('00000000-0000-4000-8000-0000000000f2', '00000000-0000-4000-8000-0000000000a1', '1303.1', @datum, '{}')", Database.P("@datum", DateTime.Today.AddDays(-1)));
+            office.Sql("INSERT INTO Pflegeprozess (ProzessID, AccountID, Kennung, Datum, fields) VALUES ('00000000-0000-4000-8000-0000000000f2', '00000000-0000-4000-8000-0000000000a1', '1303.1', @datum, '{\"Txt101\":\"Flur\"}')", Database.P("@datum", DateTime.Today.AddDays(-1)));
             using var phone = new Handset(office);
             phone.OpenVisit(office);
             phone.Tap("[Pflegedoku]");
@@ -48,6 +48,7 @@ namespace CareTour.Tests
             Assert.DoesNotContain("Bad", phone.Screen);
             Assert.Contains("Karussell 2/3", phone.Do($"swipe {phone.Find("Karussell")} left"));
             Assert.Contains("Eingabe \"\": Bad", phone.Screen);
+            Assert.Contains("Eingabe \"\": Flur", phone.Do($"swipe {phone.Find("Karussell")} left"));
         }
 
         [Fact]
