@@ -487,7 +487,7 @@ WHERE TourenplanID=@tourenplanID
 				{
 					// Points are stored as float pairs in JSON. An empty point list stores null
 					// instead of "[]".
-					var points = page.Points.Select(p => new l<float, float>((float)p.X, (float)p.Y)); // points with float coordinates for json
+					var points = page.Points.Select(p => new Pair<float, float>((float)p.X, (float)p.Y)); // points with float coordinates for json
 					string json = null;
 					if (points.Count() > 0) json = JsonConvert.SerializeObject(points);
 					var image = page.ImageData;
@@ -648,8 +648,8 @@ AND Ende IS NULL
 		{
             // The arguments for the external documentation call are sent as JSON through
             // MessagingCenter.
-            var x = new q<Guid, Guid, string, string>(args.AccountID, Core.CurrentMitarbeiterID, "1202", "[]");
-            var json = JsonConvert.SerializeObject(x);
+            var request = new Tuple<Guid, Guid, string, string>(args.AccountID, Core.CurrentMitarbeiterID, "1202", "[]");
+            var json = JsonConvert.SerializeObject(request);
             MessagingCenter.Send<Page, string>(this, Common.ACTION_DOCUMENTATION, json);
 
             await Task.Delay(0);
