@@ -1,13 +1,10 @@
 using CareTour.Data;
-using Database = CareTour.Data.Database;
-using Ex = System.Exception;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using DateTime = System.DateTime;
 
 namespace CareTour.Pages
 {
@@ -562,7 +559,7 @@ WHERE ArztID=@accountID
                 // Any remaining choice is a phone number and is dialed as it stands.
                 PlatformService.Dial(action);
             }
-            catch (Ex ex)
+            catch (Exception ex)
             {
                 await this.DisplayAlert("Fehler", ex.Message, Common.OK);
             }
@@ -776,7 +773,7 @@ WHERE ArztID=@arztID
                         break;
                 }
             }
-            catch (Ex ex)
+            catch (Exception ex)
             {
                 await this.DisplayAlert("Fehler", ex.Message, Common.OK);
             }
@@ -1014,7 +1011,7 @@ WHERE TourenplanID=@tourenplanID
                         break;
                 }
             }
-            catch (Ex ex)
+            catch (Exception ex)
             {
                 await this.DisplayAlert("Fehler", ex.Message, Common.OK);
             }
@@ -1142,7 +1139,7 @@ WHERE TourenplanID=@tourenplanID
                         break;
                 }
             }
-            catch (Ex ex)
+            catch (Exception ex)
             {
                 await this.DisplayAlert("Fehler", ex.Message, Common.OK);
             }
@@ -1239,7 +1236,7 @@ ORDER BY Datum, Anfang
 
                 await this.DisplayAlert("Erfasste Zeiten", text, Common.OK);
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1382,7 +1379,7 @@ WHERE Selected=1
                 listView.IsVisible = true;
                 emptyLabel.IsVisible = false;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1435,7 +1432,7 @@ AND Selected=1
                 emptyLabel.IsVisible = false;
                 okButton.IsVisible = true;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1516,7 +1513,7 @@ WHERE l.TourenplanID=@tourenplanID;
                 actionButton.Text = "Hinzu";
                 actionButton.IsVisible = !args.ReadOnly;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1564,7 +1561,7 @@ WHERE AccountID=@accountID
                 listView.IsVisible = true;
                 emptyLabel.IsVisible = false;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1611,7 +1608,7 @@ FROM Aerzte a
                 listView.IsVisible = true;
                 emptyLabel.IsVisible = false;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1660,7 +1657,7 @@ AND Sex<>'X'
                 listView.IsVisible = true;
                 emptyLabel.IsVisible = false;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1707,7 +1704,7 @@ FROM Mitarbeiter m
                 listView.IsVisible = true;
                 emptyLabel.IsVisible = false;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1763,7 +1760,7 @@ WHERE DATE(t.DatumUhr)=@datum
                 listView.IsVisible = true;
                 emptyLabel.IsVisible = false;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1855,7 +1852,7 @@ AND (
 					}
 				}
 			}
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -1928,7 +1925,7 @@ AND LENGTH(u.Notizen)>0 /* leere auslassen */
                     }
                 }
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -2019,7 +2016,7 @@ ORDER BY x.MinDatumUhr /* Reihenfolge in der Tour */, u.Datum DESC /* neueste zu
                     }
                 }
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -2075,7 +2072,7 @@ AND m.MitarbeiterID IN (
                 // The day switch appears only once colleagues are listed.
                 actionButton.IsVisible = true;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -2136,7 +2133,7 @@ AND t.MitarbeiterID=@mitarbeiterID
                 okButton.IsVisible = true;
                 actionButton.IsVisible = true;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
@@ -2184,7 +2181,7 @@ AND t.MitarbeiterID=@mitarbeiterID
                 listView.IsVisible = true;
                 emptyLabel.IsVisible = false;
             }
-            catch (Ex e)
+            catch (Exception e)
             {
                 await this.DisplayAlert("Fehler", e.Message, Common.OK);
             }
