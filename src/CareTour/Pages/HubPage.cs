@@ -40,7 +40,7 @@ namespace CareTour.Pages {
 
 			tourenplanButton = new Button() { Text = "Tourenpl." };
 			tourenplanButton.Clicked += TourenplanButton_Clicked;
-			tourinfoButton = new Button() { Text = "Tour-Info" };
+			tourinfoButton = new Button() { Text = Common.TOURINFO };
 			tourinfoButton.Clicked += TourinfoButton_Clicked;
 			fahrtenbuchButton = new Button() { Text = "Fahrtenb." };
 			fahrtenbuchButton.Clicked += FahrtenbuchButton_Clicked;

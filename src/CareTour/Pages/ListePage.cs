@@ -1185,7 +1185,7 @@ ORDER BY Datum, Anfang
                 var data = new Dictionary<DateTime, TimeSpan>();
                 foreach (var item in items)
                 {
-                    if (nz.Int(item, "KEY_Zeittyp") == 7)
+                    if (nz.Int(item, "KEY_Zeittyp") == (int)eZeittyp.Pause)
                     {
                         // Ausgleich
                         continue;
@@ -1871,7 +1871,7 @@ AND (
                 listView.ItemsSource = null;
                 listView.IsVisible = false;
                 okButton.IsVisible = false;
-                actionButton.Text = "Neu";
+                actionButton.Text = Common.NEW;
                 // New notes can be added only when a customer is known.
                 actionButton.IsVisible = args.AccountID != Guid.Empty;
                 searchBar.IsVisible = false;
@@ -2151,7 +2151,7 @@ AND t.MitarbeiterID=@mitarbeiterID
                 listView.ItemsSource = null;
                 listView.IsVisible = false;
                 okButton.IsVisible = false;
-                actionButton.Text = "Neu";
+                actionButton.Text = Common.NEW;
                 actionButton.IsVisible = false;
                 searchBar.IsVisible = false;
                 searchBar.Text = null;
