@@ -108,7 +108,7 @@ VALUES (@mitarbeiterID, @datum, @anfang, @ende, @accountID, @hb, @key_zeittyp, '
 
             // Negative visit numbers and an empty account become NULL columns; visit number 0 is
             // stored as 0.
-            object fingerprint_param = hb < 0 ? null : (object)hb;
+            object hb_param = hb < 0 ? null : (object)hb;
             object account_param = accountID == Guid.Empty ? null : (object)accountID;
 
             var now = DateTime.Now;
@@ -118,7 +118,7 @@ VALUES (@mitarbeiterID, @datum, @anfang, @ende, @accountID, @hb, @key_zeittyp, '
                 Database.P("@anfang", now),
                 Database.P("@ende", null),
                 Database.P("@accountID", account_param),
-                Database.P("@hb", fingerprint_param),
+                Database.P("@hb", hb_param),
                 Database.P("@key_zeittyp", key_Zeittyp));
 
             CurrentKey_Zeittyp = key_Zeittyp;

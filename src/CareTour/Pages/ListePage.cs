@@ -922,8 +922,8 @@ LIMIT 1
 									if (item2 != null)
 									{
                                         tourEnde = nz.DateTime(item2, "DatumUhr");
-                                        var anzahl24 = nz.Int(item2, "Dauer");
-                                        tourEnde = tourEnde.AddMinutes(anzahl24);
+                                        var dauer = nz.Int(item2, "Dauer");
+                                        tourEnde = tourEnde.AddMinutes(dauer);
                                     }
 
 									foreach (var item in items)
