@@ -97,7 +97,7 @@ namespace CareTour
 				object time = this.time[key].Time;
 				// A time of exactly 00:00 is saved as null, so midnight cannot be told apart from
 				// no time.
-				if (TimeSpan.FromTicks(0).Equals(time)) time = null;
+				if (TimeSpan.Zero.Equals(time)) time = null;
 				fields[String.Format("Time{0}", key)] = time;
 			}
 			foreach (int key in txt.Keys) fields[String.Format("Txt{0}", key)] = txt[key].Text;
