@@ -2219,8 +2219,7 @@ AND t.MitarbeiterID=@mitarbeiterID
 
             // Tap and button handlers change item fields in place, e.g. Auswahl and Fertig, rather
             // than reloading. The cells show these changes through this collection type.
-            var col = new ObservableCollectionWithItemNotify<ReaderItem>(items);
-            return col;
+            return new ObservableCollectionWithItemNotify<ReaderItem>(items);
         }
 
         #endregion
